@@ -953,7 +953,7 @@ public class ClipboardItem : IDisposable
             var text = System.Text.Encoding.Unicode.GetString(data, fileOffset, data.Length - fileOffset);
             // The list is a run of NUL-terminated paths ending in an extra NUL; removing empty
             // entries drops that terminator and any trailing padding.
-            foreach (var part in text.Split('\0', StringSplitOptions.RemoveEmptyEntries))
+            foreach (var part in text.Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 result.Add(part);
             }
@@ -961,7 +961,7 @@ public class ClipboardItem : IDisposable
         else
         {
             var text = System.Text.Encoding.Default.GetString(data, fileOffset, data.Length - fileOffset);
-            foreach (var part in text.Split('\0', StringSplitOptions.RemoveEmptyEntries))
+            foreach (var part in text.Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 result.Add(part);
             }

@@ -1375,7 +1375,7 @@ public class FormHiddenClipboard : Form
         nint targetWindow = WindowFromPoint(Cursor.Position);
         // Dropping onto this form or one of its child controls must not trigger a paste into
         // itself.
-        if (targetWindow == nint.Zero || targetWindow == Handle || IsChildHandle(targetWindow))
+        if (targetWindow == IntPtr.Zero || targetWindow == Handle || IsChildHandle(targetWindow))
         {
             return;
         }
@@ -1383,7 +1383,7 @@ public class FormHiddenClipboard : Form
         // The top-level window is brought forward, since a child control cannot become the
         // foreground window by itself. If no root is found, the hit window is used.
         nint root = GetAncestor(targetWindow, GA_ROOT);
-        if (root == nint.Zero)
+        if (root == IntPtr.Zero)
         {
             root = targetWindow;
         }
@@ -1402,7 +1402,7 @@ public class FormHiddenClipboard : Form
     private bool IsChildHandle(nint handle)
     {
         // Walks up the parent chain until it reaches this form's handle or runs out of parents.
-        for (nint current = handle; current != nint.Zero; current = GetParent(current))
+        for (nint current = handle; current != IntPtr.Zero; current = GetParent(current))
         {
             if (current == Handle)
             {
@@ -1444,9 +1444,10 @@ public class FormHiddenClipboard : Form
         bool isPasteShortcut = pasteShortcut != Keys.None && e.KeyCode == ShortcutKeys.GetKeyCode(pasteShortcut);
         bool isCopyShortcut = copyShortcut != Keys.None && e.KeyCode == ShortcutKeys.GetKeyCode(copyShortcut);
 
-        // Starting paste mode needs the exact shortcut. Once paste mode is active, the key alone
-        // cycles, whatever modifiers are also held.
-        if (isPasteShortcut && (IsPasteMode || e.KeyData == pasteShortcut))
+        // Starting paste mode needs the exact shortcut and a history to pick from; with an empty
+        // history the key passes through. Once paste mode is active, the key alone cycles,
+        // whatever modifiers are also held.
+        if (isPasteShortcut && History.Count > 0 && (IsPasteMode || e.KeyData == pasteShortcut))
         {
             RunOnUiThread(StartOrCyclePasteSelection);
             e.Handled = true;
