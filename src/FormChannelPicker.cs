@@ -89,7 +89,7 @@ public class FormChannelPicker : Form
         //
         // FormChannelPicker
         //
-        this.AutoScaleDimensions = new SizeF(8f, 20f);
+        this.AutoScaleDimensions = new SizeF(6f, 13f);
         this.AutoScaleMode = AutoScaleMode.Font;
         this.BackColor = Color.White;
         this.ClientSize = new Size(220, 280);

@@ -1807,7 +1807,7 @@ public class FormHiddenClipboard : Form
         //
         // FormHiddenClipboard
         //
-        this.AutoScaleDimensions = new SizeF(8f, 20f);
+        this.AutoScaleDimensions = new SizeF(6f, 13f);
         this.AutoScaleMode = AutoScaleMode.Font;
         this.BackColor = Color.White;
         this.CausesValidation = false;

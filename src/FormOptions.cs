@@ -448,10 +448,10 @@ public class FormOptions : Form
         // FormOptions
         //
         this.AcceptButton = this.buttonSave;
-        this.AutoScaleDimensions = new SizeF(8f, 20f);
+        this.AutoScaleDimensions = new SizeF(6f, 13f);
         this.AutoScaleMode = AutoScaleMode.Font;
         this.CancelButton = this.buttonCancel;
-        this.ClientSize = new Size(460, 480);
+        this.ClientSize = new Size(460, 400);
         this.Controls.Add(this.tableLayoutOptions);
         this.Controls.Add(this.flowButtons);
         this.FormBorderStyle = FormBorderStyle.FixedDialog;

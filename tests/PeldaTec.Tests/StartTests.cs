@@ -83,4 +83,36 @@ public class StartTests
         Assert.True(AppSettings.Load().ShowClipboards);
         Assert.True(program.Start().Visible);
     }
+
+    [Fact]
+    public void Exit_SavesTheActiveChannelAndHistory_OrDeletesItWhenConfigured()
+    {
+        using (var program = new ProgramHarness(settings => settings.IsChannelNumberSwitchEnabled = true))
+        {
+            FormHiddenClipboard form = program.Start();
+            ProgramHarness.Send("hotkey 0x3 0x34");
+            Assert.True(ProgramHarness.PumpUntil(() => form.Text == "PeldaTec — Channel 4"));
+            ProgramHarness.CopyText("kept in channel 4");
+            Assert.True(ProgramHarness.PumpUntil(() => form.History.Count == 1));
+            program.Stop();
+
+            Assert.Equal("kept in channel 4", program.Start().History.CurrentClipboardItem.DataText);
+        }
+
+        using var deleting = new ProgramHarness(settings => settings.IsDeleteHistoryOnCloseEnabled = true);
+        FormHiddenClipboard deletingForm = deleting.Start();
+        ProgramHarness.CopyText("deleted on exit");
+        Assert.True(ProgramHarness.PumpUntil(() => deletingForm.History.Count == 1));
+        try
+        {
+            deleting.Stop();
+            Assert.False(ClipboardHistoryStore.ChannelHistoryExists(0));
+            Assert.False(File.Exists(ClipboardChannels.ChannelsFilePath));
+        }
+        finally
+        {
+            // The wipe stops every later save in this process, as it does when the program exits.
+            typeof(ClipboardHistoryStore).GetField("_persistSuppressed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, 0);
+        }
+    }
 }
