@@ -11,6 +11,8 @@ using System.Windows.Forms;
 public class ClipboardHistoryRow : UserControl
 {
     private static readonly Color CurrentBackColor = Color.FromArgb(220, 232, 248);
+    private readonly Font _regularTitleFont;
+    private readonly Font _currentTitleFont;
     private Rectangle _dragStartBounds = Rectangle.Empty;
 
     private PictureBox pictureBoxPreview;
@@ -31,6 +33,8 @@ public class ClipboardHistoryRow : UserControl
     public ClipboardHistoryRow()
     {
         InitializeComponent();
+        _regularTitleFont = labelTitle.Font;
+        _currentTitleFont = new Font(_regularTitleFont, FontStyle.Bold);
 
         // The labels and the thumbnail cover most of the row, so they report the row's mouse
         // events as well.
@@ -51,7 +55,7 @@ public class ClipboardHistoryRow : UserControl
         labelSubtitle.Text = item.DisplaySubtitle;
         labelTime.Text = item.DisplayTime;
         BackColor = isCurrent ? CurrentBackColor : Color.White;
-        labelTitle.Font = new Font(labelTitle.Font, isCurrent ? FontStyle.Bold : FontStyle.Regular);
+        labelTitle.Font = isCurrent ? _currentTitleFont : _regularTitleFont;
     }
 
     private void Row_MouseDown(object? sender, MouseEventArgs e)

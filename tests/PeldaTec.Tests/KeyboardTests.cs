@@ -15,24 +15,12 @@ public class KeyboardTests
         }
     }
 
-    private static FormHiddenClipboard StartWithCopies(ProgramHarness program, params string[] texts)
-    {
-        FormHiddenClipboard form = program.Start();
-        foreach (string text in texts)
-        {
-            ProgramHarness.CopyText(text);
-            Assert.True(ProgramHarness.PumpUntil(() => form.History.CurrentClipboardItem.DataText == text));
-        }
-
-        return form;
-    }
-
     [Fact]
     public void PasteCycling_ForwardWrapsAndBack_ThenPastesOnRelease()
     {
         using var observer = new KeyObserver(System.Windows.Forms.Keys.V);
         using var program = new ProgramHarness();
-        FormHiddenClipboard form = StartWithCopies(program, "one", "two", "three");
+        FormHiddenClipboard form = program.Start("one", "two", "three");
 
         Keys("key-down " + LeftCtrl, "key-down 0x56", "key-up 0x56");
         Assert.True(ProgramHarness.PumpUntil(() => form.Visible));
@@ -79,7 +67,7 @@ public class KeyboardTests
         using var observer = new KeyObserver(System.Windows.Forms.Keys.C);
         using (var program = new ProgramHarness())
         {
-            StartWithCopies(program, "item");
+            program.Start("item");
             Keys("key-down " + LeftCtrl, "key-down 0x43", "key-up 0x43", "key-up " + LeftCtrl);
             observer.WaitForInput();
             Assert.True(observer.Saw(System.Windows.Forms.Keys.C));
@@ -88,7 +76,7 @@ public class KeyboardTests
         using var observer2 = new KeyObserver(System.Windows.Forms.Keys.C);
         using (var program = new ProgramHarness(settings => settings.CopyShortcut = System.Windows.Forms.Keys.Control | System.Windows.Forms.Keys.Shift | System.Windows.Forms.Keys.C))
         {
-            StartWithCopies(program, "item");
+            program.Start("item");
             Keys("key-down " + LeftCtrl, "key-down " + LeftShift, "key-down 0x43", "key-up 0x43", "key-up " + LeftShift, "key-up " + LeftCtrl);
             observer2.WaitForInput();
             Assert.False(observer2.Saw(System.Windows.Forms.Keys.C));
@@ -99,7 +87,7 @@ public class KeyboardTests
     public void InjectedKey_DoesNotStartPasteMode()
     {
         using var program = new ProgramHarness();
-        FormHiddenClipboard form = StartWithCopies(program, "item");
+        FormHiddenClipboard form = program.Start("item");
         GlobalKeyboardHook hook = ProgramHarness.Field<GlobalKeyboardHook>(form, "_globalKeyboardHook");
 
         IntPtr Press(uint vk, uint flags)

@@ -31,12 +31,19 @@ internal sealed class ProgramHarness : IDisposable
 
     public FormHiddenClipboard? Form { get; private set; }
 
-    public FormHiddenClipboard Start()
+    /// <summary>Starts the form, then copies each text and waits until the program has recorded it.</summary>
+    public FormHiddenClipboard Start(params string[] copies)
     {
-        Form = new FormHiddenClipboard();
-        Form.Visible = true;
+        FormHiddenClipboard form = Form = new FormHiddenClipboard();
+        form.Visible = true;
         Pump(100);
-        return Form;
+        foreach (string text in copies)
+        {
+            CopyText(text);
+            Assert.True(PumpUntil(() => form.History.CurrentClipboardItem.DataText == text));
+        }
+
+        return form;
     }
 
     public void Stop()

@@ -2,18 +2,6 @@ namespace PeldaTec.Tests;
 
 public class WindowTests
 {
-    private static FormHiddenClipboard StartWindow(ProgramHarness program, params string[] texts)
-    {
-        FormHiddenClipboard form = program.Start();
-        foreach (string text in texts)
-        {
-            ProgramHarness.CopyText(text);
-            Assert.True(ProgramHarness.PumpUntil(() => form.History.CurrentClipboardItem.DataText == text));
-        }
-
-        return form;
-    }
-
     private static List<ClipboardHistoryRow> VisibleRows(FormHiddenClipboard form) =>
         ProgramHarness.Field<List<ClipboardHistoryRow>>(form, "_historyRows").Where(row => row.Visible).ToList();
 
@@ -28,7 +16,7 @@ public class WindowTests
     public void HistoryWindow_ShowsRowsNewestFirst_AndAClickSelects()
     {
         using var program = new ProgramHarness(settings => settings.ShowClipboards = true);
-        FormHiddenClipboard form = StartWindow(program, "one", "two", "three");
+        FormHiddenClipboard form = program.Start("one", "two", "three");
 
         Assert.True(form.Visible);
         List<ClipboardHistoryRow> rows = VisibleRows(form);
@@ -43,7 +31,7 @@ public class WindowTests
     public void ContextMenu_MakeActiveWritesBackWithoutACopy_AndDeleteRemovesTheFile()
     {
         using var program = new ProgramHarness(settings => settings.ShowClipboards = true);
-        FormHiddenClipboard form = StartWindow(program, "one", "two", "three");
+        FormHiddenClipboard form = program.Start("one", "two", "three");
         ContextMenuStrip menu = ProgramHarness.Field<ContextMenuStrip>(form, "_itemContextMenu");
 
         Click(VisibleRows(form)[2], MouseButtons.Right);
@@ -65,7 +53,7 @@ public class WindowTests
     public void ChannelButtonsAndTabs_SwitchChannels_EachKeepingItsHistory()
     {
         using var program = new ProgramHarness(settings => settings.ShowClipboards = true);
-        FormHiddenClipboard form = StartWindow(program, "in channel 0");
+        FormHiddenClipboard form = program.Start("in channel 0");
 
         ProgramHarness.Find<Button>(form, "buttonAddChannel").PerformClick();
         Assert.Equal("PeldaTec — Channel 1", form.Text);
@@ -156,7 +144,7 @@ public class WindowTests
     public void Options_SavesValidValues_AndRefusesAnInvalidShortcut()
     {
         using var program = new ProgramHarness();
-        FormHiddenClipboard form = StartWindow(program, "one", "two", "three");
+        FormHiddenClipboard form = program.Start("one", "two", "three");
         ProgramHarness.Field<ContextMenuStrip>(form, "_trayContextMenu").Items[0].PerformClick();
         FormOptions options = ProgramHarness.Field<FormOptions>(form, "_formOptions");
         TextBox paste = ProgramHarness.Find<TextBox>(options, "textBoxPasteShortcut");
