@@ -327,14 +327,14 @@ HANDLE SetClipboardData(UINT format, HANDLE handle)
             clip[i].format = format;
             clip[i].handle = handle;
             clip_changed = 1;
-            result = handle ? handle : (HANDLE)1;
+            result = handle;
             char *label = format_label(format);
             say("clipboard set: format %u %s, %zu bytes", format, label, GlobalSize(handle));
             free(label);
         }
     }
     pthread_mutex_unlock(&state_lock);
-    return handle ? result : NULL;
+    return result;
 }
 
 HANDLE GetClipboardData(UINT format)
@@ -534,19 +534,14 @@ BOOL UnhookWindowsHookEx(HANDLE hook)
 static LRESULT call_hook_after(uintptr_t after, int code, WPARAM wParam, LPARAM lParam)
 {
     HOOKPROC proc = NULL;
-    uintptr_t handle = 0;
     pthread_mutex_lock(&state_lock);
     int i = 0;
     if (after) {
         while (i < hook_count && hooks[i].handle != after) i++;
         i++;
     }
-    if (i < hook_count) {
-        proc = hooks[i].proc;
-        handle = hooks[i].handle;
-    }
+    if (i < hook_count) proc = hooks[i].proc;
     pthread_mutex_unlock(&state_lock);
-    (void)handle;
     return proc ? proc(code, wParam, lParam) : 0;
 }
 

@@ -7,7 +7,7 @@ public class KeyboardTests
     private const string LeftCtrl = "0xA2";
     private const string LeftShift = "0xA0";
 
-    private static void Keys(params string[] commands)
+    private static void Feed(params string[] commands)
     {
         foreach (string command in commands)
         {
@@ -18,24 +18,24 @@ public class KeyboardTests
     [Fact]
     public void PasteCycling_ForwardWrapsAndBack_ThenPastesOnRelease()
     {
-        using var observer = new KeyObserver(System.Windows.Forms.Keys.V);
+        using var observer = new KeyObserver(Keys.V);
         using var program = new ProgramHarness();
         FormHiddenClipboard form = program.Start("one", "two", "three");
 
-        Keys("key-down " + LeftCtrl, "key-down 0x56", "key-up 0x56");
+        Feed("key-down " + LeftCtrl, "key-down 0x56", "key-up 0x56");
         Assert.True(ProgramHarness.PumpUntil(() => form.Visible));
         Assert.Equal("three", form.History.CurrentClipboardItem.DataText);
 
-        Keys("key-down 0x56", "key-up 0x56", "key-down 0x56", "key-up 0x56", "key-down 0x56", "key-up 0x56");
+        Feed("key-down 0x56", "key-up 0x56", "key-down 0x56", "key-up 0x56", "key-down 0x56", "key-up 0x56");
         observer.WaitForInput();
         Assert.Equal("three", form.History.CurrentClipboardItem.DataText);
 
-        Keys("key-down 0x43", "key-up 0x43");
+        Feed("key-down 0x43", "key-up 0x43");
         observer.WaitForInput();
         Assert.Equal("one", form.History.CurrentClipboardItem.DataText);
-        Assert.False(observer.Saw(System.Windows.Forms.Keys.V));
+        Assert.False(observer.Saw(Keys.V));
 
-        Keys("key-up " + LeftCtrl);
+        Feed("key-up " + LeftCtrl);
         Assert.True(ProgramHarness.PumpUntil(() => ProgramHarness.ReadClipboardText() == "one"));
         ProgramHarness.Pump(600);
         Assert.False(form.Visible);
@@ -45,41 +45,41 @@ public class KeyboardTests
     [Fact]
     public void EmptyHistory_AndDisabledProgram_LetCtrlVPass()
     {
-        using var observer = new KeyObserver(System.Windows.Forms.Keys.V);
+        using var observer = new KeyObserver(Keys.V);
         using var program = new ProgramHarness();
         FormHiddenClipboard form = program.Start();
         string[] ctrlV = { "key-down " + LeftCtrl, "key-down 0x56", "key-up 0x56", "key-up " + LeftCtrl };
-        Keys(ctrlV);
-        Assert.True(ProgramHarness.PumpUntil(() => observer.Saw(System.Windows.Forms.Keys.V)));
+        Feed(ctrlV);
+        Assert.True(ProgramHarness.PumpUntil(() => observer.Saw(Keys.V)));
 
         ProgramHarness.CopyText("item");
         Assert.True(ProgramHarness.PumpUntil(() => form.History.Count == 1));
         ProgramHarness.Field<ContextMenuStrip>(form, "_trayContextMenu").Items[2].PerformClick();
         observer.WaitForInput();
         observer.Clear();
-        Keys(ctrlV);
-        Assert.True(ProgramHarness.PumpUntil(() => observer.Saw(System.Windows.Forms.Keys.V)));
+        Feed(ctrlV);
+        Assert.True(ProgramHarness.PumpUntil(() => observer.Saw(Keys.V)));
     }
 
     [Fact]
     public void CopyShortcut_NativePasses_CustomIsSwallowed()
     {
-        using var observer = new KeyObserver(System.Windows.Forms.Keys.C);
+        using var observer = new KeyObserver(Keys.C);
         using (var program = new ProgramHarness())
         {
             program.Start("item");
-            Keys("key-down " + LeftCtrl, "key-down 0x43", "key-up 0x43", "key-up " + LeftCtrl);
+            Feed("key-down " + LeftCtrl, "key-down 0x43", "key-up 0x43", "key-up " + LeftCtrl);
             observer.WaitForInput();
-            Assert.True(observer.Saw(System.Windows.Forms.Keys.C));
+            Assert.True(observer.Saw(Keys.C));
         }
 
-        using var observer2 = new KeyObserver(System.Windows.Forms.Keys.C);
-        using (var program = new ProgramHarness(settings => settings.CopyShortcut = System.Windows.Forms.Keys.Control | System.Windows.Forms.Keys.Shift | System.Windows.Forms.Keys.C))
+        using var observer2 = new KeyObserver(Keys.C);
+        using (var program = new ProgramHarness(settings => settings.CopyShortcut = Keys.Control | Keys.Shift | Keys.C))
         {
             program.Start("item");
-            Keys("key-down " + LeftCtrl, "key-down " + LeftShift, "key-down 0x43", "key-up 0x43", "key-up " + LeftShift, "key-up " + LeftCtrl);
+            Feed("key-down " + LeftCtrl, "key-down " + LeftShift, "key-down 0x43", "key-up 0x43", "key-up " + LeftShift, "key-up " + LeftCtrl);
             observer2.WaitForInput();
-            Assert.False(observer2.Saw(System.Windows.Forms.Keys.C));
+            Assert.False(observer2.Saw(Keys.C));
         }
     }
 
@@ -90,7 +90,7 @@ public class KeyboardTests
         FormHiddenClipboard form = program.Start("item");
         GlobalKeyboardHook hook = ProgramHarness.Field<GlobalKeyboardHook>(form, "_globalKeyboardHook");
 
-        IntPtr Press(uint vk, uint flags)
+        IntPtr CallHook(uint vk, uint flags)
         {
             // A KBDLLHOOKSTRUCT as Windows hands it to the hook; 0x10 is LLKHF_INJECTED.
             IntPtr data = Marshal.AllocHGlobal(32);
@@ -107,13 +107,13 @@ public class KeyboardTests
             }
         }
 
-        Press(0xA2, 0x10);
-        Assert.Equal(IntPtr.Zero, Press(0x56, 0x10));
+        CallHook(0xA2, 0x10);
+        Assert.Equal(IntPtr.Zero, CallHook(0x56, 0x10));
         ProgramHarness.Pump(100);
         Assert.False(ProgramHarness.Field<bool>(form, "<IsPasteMode>k__BackingField"));
 
-        Press(0xA2, 0);
-        Assert.Equal((IntPtr)1, Press(0x56, 0));
+        CallHook(0xA2, 0);
+        Assert.Equal((IntPtr)1, CallHook(0x56, 0));
         Assert.True(ProgramHarness.Field<bool>(form, "<IsPasteMode>k__BackingField"));
     }
 
@@ -121,16 +121,16 @@ public class KeyboardTests
     public void Hotkeys_SwitchChannel_AndAHeldCombinationIsReportedAsFailed()
     {
         using var observer = new KeyObserver();
-        Keys("hold-hotkey 0x2 0x79");
+        Feed("hold-hotkey 0x2 0x79");
         observer.WaitForInput();
         using var program = new ProgramHarness(settings =>
         {
             settings.IsChannelNumberSwitchEnabled = true;
-            settings.OptionsShortcut = System.Windows.Forms.Keys.Control | System.Windows.Forms.Keys.F10;
+            settings.OptionsShortcut = Keys.Control | Keys.F10;
         });
         FormHiddenClipboard form = program.Start();
 
-        Keys("hotkey 0x3 0x32");
+        Feed("hotkey 0x3 0x32");
         Assert.True(ProgramHarness.PumpUntil(() => form.Text == "PeldaTec — Channel 2"));
         Assert.Equal(2, AppSettings.Load().CurrentChannelIndex);
 
