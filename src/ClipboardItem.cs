@@ -1060,10 +1060,16 @@ public class ClipboardItem : IDisposable
             fileBytes[0] = (byte)'B';
             fileBytes[1] = (byte)'M';
             BitConverter.GetBytes(fileSize).CopyTo(fileBytes, 2);
-            // The pixel offset is 14 plus the header size, so a 40-byte header gives 54; any color
-            // masks or palette that follow a BI_BITFIELDS or paletted header are not counted in
-            // it.
-            BitConverter.GetBytes(14 + headerSize).CopyTo(fileBytes, 10);
+            // The pixel offset is 14 plus the header size, the three DWORD color masks that follow
+            // a 40-byte BI_BITFIELDS header, and the color table (biClrUsed entries of 4 bytes, or
+            // 2^biBitCount when biClrUsed is 0 and biBitCount is 8 or less). A 40-byte BI_RGB
+            // header at 32 bits gives 54; at 4 bits with 16 colors it gives 118.
+            var bitCount = BitConverter.ToInt16(dib, 14);
+            var compression = BitConverter.ToInt32(dib, 16);
+            var colorsUsed = BitConverter.ToInt32(dib, 32);
+            var masksSize = headerSize == 40 && compression == 3 ? 12 : 0;
+            var colorTableSize = 4 * (colorsUsed != 0 ? colorsUsed : bitCount <= 8 ? 1 << bitCount : 0);
+            BitConverter.GetBytes(14 + headerSize + masksSize + colorTableSize).CopyTo(fileBytes, 10);
             Buffer.BlockCopy(dib, 0, fileBytes, 14, dib.Length);
 
             using var ms = new MemoryStream(fileBytes);

@@ -1148,11 +1148,11 @@ public class FormHiddenClipboard : Form
         Point mouse = Cursor.Position;
         Rectangle screen = Screen.FromPoint(mouse).WorkingArea;
 
-        // The window is placed to the left of the cursor and half its height below it. Only the
+        // The window is placed to the left of the cursor and centred on it vertically. Only the
         // left and top edges are corrected. For example, width 420 and cursor x 300 on a screen
         // whose left edge is 0 give x = -120, which moves to 300.
         int x = mouse.X - this.Width;
-        int y = mouse.Y + (this.Height / 2);
+        int y = mouse.Y - (this.Height / 2);
 
         if (y < screen.Top)
         {

@@ -21,9 +21,13 @@ public class KeyboardTests
         using var observer = new KeyObserver(Keys.V);
         using var program = new ProgramHarness();
         FormHiddenClipboard form = program.Start("one", "two", "three");
+        Rectangle area = Screen.PrimaryScreen.WorkingArea;
+        int y = area.Top + (area.Height / 2);
+        Cursor.Position = new Point(area.Left + (area.Width / 2), y);
 
         Feed("key-down " + LeftCtrl, "key-down 0x56", "key-up 0x56");
         Assert.True(ProgramHarness.PumpUntil(() => form.Visible));
+        Assert.True(form.Top < y && form.Bottom > y, $"popup {form.Bounds} does not span pointer y {y}");
         Assert.Equal("three", form.History.CurrentClipboardItem.DataText);
 
         Feed("key-down 0x56", "key-up 0x56", "key-down 0x56", "key-up 0x56", "key-down 0x56", "key-up 0x56");
