@@ -273,6 +273,17 @@ public class FormHiddenClipboard : Form
     private void RefreshChannelTabs()
     {
         this.flowChannelTabs.SuspendLayout();
+        // The old tabs are disposed, with the bold font that the active tab was given.
+        foreach (Control oldTab in this.flowChannelTabs.Controls.Cast<Control>().ToList())
+        {
+            Font oldFont = oldTab.Font;
+            oldTab.Dispose();
+            if (oldFont.Bold)
+            {
+                oldFont.Dispose();
+            }
+        }
+
         this.flowChannelTabs.Controls.Clear();
 
         foreach (int index in _channels.Indexes)
@@ -1362,7 +1373,9 @@ public class FormHiddenClipboard : Form
         }
         catch
         {
-            // Dragging can fail if the destination app rejects the data format.
+            // Dragging can fail if the destination app rejects the data format. The clipboard
+            // write can fail too, and then ignoring ends at once instead of waiting for the timer.
+            _clipboardManager?.IgnoreChanges(false);
         }
         finally
         {
@@ -1618,7 +1631,8 @@ public class FormHiddenClipboard : Form
         try
         {
             // Clipboard writes made by this class are ignored so they are not stored as new
-            // copies. If the write throws, ignoring ends at once instead of waiting for the timer.
+            // copies. If the write throws, ignoring ends at once instead of waiting for the timer,
+            // and no paste keystroke is sent, since it would paste the old clipboard content.
             _clipboardManager?.IgnoreChanges(true);
             // A pending debounced read must not run while the selection is written back, or it
             // would record the item again.
@@ -1629,6 +1643,7 @@ public class FormHiddenClipboard : Form
         catch
         {
             _clipboardManager?.IgnoreChanges(false);
+            return;
         }
 
         _globalKeyboardHook?.SendPasteMessage();

@@ -50,6 +50,37 @@ public class WindowTests
     }
 
     [Fact]
+    public void Drag_WhileAnotherProgramHoldsTheClipboard_LaterCopiesAreStillRecorded()
+    {
+        using var program = new ProgramHarness(settings => settings.ShowClipboards = true);
+        FormHiddenClipboard form = program.Start("one", "two");
+        using var held = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        var holder = new Thread(() =>
+        {
+            ClipboardNative.OpenClipboard(IntPtr.Zero);
+            held.Set();
+            release.Wait();
+            ClipboardNative.CloseClipboard();
+        });
+        holder.Start();
+        held.Wait();
+
+        // A press and a move out of the drag rectangle start the drag, whose clipboard write fails.
+        var args = new MouseEventArgs(MouseButtons.Left, 1, 10, 10, 0);
+        ClipboardHistoryRow row = VisibleRows(form)[1];
+        Cursor.Position = new Point(100, 100);
+        ProgramHarness.Call(row, "OnMouseDown", args);
+        Cursor.Position = new Point(300, 300);
+        ProgramHarness.Call(row, "OnMouseMove", args);
+        release.Set();
+        holder.Join();
+
+        ProgramHarness.CopyText("three");
+        Assert.True(ProgramHarness.PumpUntil(() => form.History.CurrentClipboardItem.DataText == "three"));
+    }
+
+    [Fact]
     public void ChannelButtonsAndTabs_SwitchChannels_EachKeepingItsHistory()
     {
         using var program = new ProgramHarness(settings => settings.ShowClipboards = true);
