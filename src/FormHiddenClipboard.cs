@@ -1669,7 +1669,7 @@ public class FormHiddenClipboard : Form
         clearIgnoreTimer.Start();
     }
 
-    private void timer1_Tick(object? sender, EventArgs e)
+    private void timerClipboardEvents_Tick(object? sender, EventArgs e)
     {
         timerClipboardEvents.Stop();
         UpdateClipboard();
@@ -1813,7 +1813,7 @@ public class FormHiddenClipboard : Form
         //
         // timerClipboardEvents
         //
-        this.timerClipboardEvents.Tick += timer1_Tick;
+        this.timerClipboardEvents.Tick += timerClipboardEvents_Tick;
         //
         // timerHideForm
         //
