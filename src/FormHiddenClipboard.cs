@@ -404,7 +404,7 @@ public class FormHiddenClipboard : Form
     {
         _globalKeyboardHook = new GlobalKeyboardHook();
         _globalKeyboardHook.ModifiersReleased += GlobalKeyboardHook_ModifiersReleased;
-        _globalKeyboardHook.KeyDown += FormHiddenClipboard_KeyDown;
+        _globalKeyboardHook.KeyDown += GlobalKeyboardHook_KeyDown;
         UpdateHookedKeys();
         ApplyKeyboardHookState();
     }
@@ -450,7 +450,7 @@ public class FormHiddenClipboard : Form
 
         if (!shouldBeHooked)
         {
-            _globalKeyboardHook.Unhooked();
+            _globalKeyboardHook.Unhook();
         }
         else
         {
@@ -1070,7 +1070,7 @@ public class FormHiddenClipboard : Form
             _channels.PersistActiveHistory(History);
         }
 
-        _globalKeyboardHook?.Unhooked();
+        _globalKeyboardHook?.Unhook();
         if (_clipboardManager != null)
         {
             _clipboardManager.ClipboardUpdated -= ClipboardManager_ClipboardUpdated;
@@ -1450,7 +1450,7 @@ public class FormHiddenClipboard : Form
         SwitchToChannel(channelIndex);
     }
 
-    private void FormHiddenClipboard_KeyDown(object? sender, KeyEventArgs e)
+    private void GlobalKeyboardHook_KeyDown(object? sender, KeyEventArgs e)
     {
         Keys pasteShortcut = _settings.PasteShortcut;
         Keys copyShortcut = _settings.CopyShortcut;

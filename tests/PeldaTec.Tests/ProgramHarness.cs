@@ -228,5 +228,5 @@ internal sealed class KeyObserver : IDisposable
         ProgramHarness.Pump(50);
     }
 
-    public void Dispose() => _hook.Unhooked();
+    public void Dispose() => _hook.Unhook();
 }
