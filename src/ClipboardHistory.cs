@@ -5,15 +5,15 @@ using System.Linq;
 namespace PeldaTec
 {
     /// <summary>
-    /// One tab's history, newest first. CurrentHistoryId is the position of CurrentClipboardItem in
-    /// the list and is kept in step on every change.
+    /// One tab's history, newest first. CurrentHistoryIndex is the position of CurrentClipboardItem
+    /// in the list and is kept in step on every change.
     /// </summary>
     public class ClipboardHistory
     {
         public const int VisibleItemLimit = 5;
 
-        public int CurrentHistoryId { get; set; }
-        public int MaximimumHistoryId { get; set; } = VisibleItemLimit;
+        public int CurrentHistoryIndex { get; set; }
+        public int MaximumHistoryCount { get; set; } = VisibleItemLimit;
         public int ChannelIndex { get; set; }
 
         private LinkedList<ClipboardItem> ClipboardItems = new LinkedList<ClipboardItem>();
@@ -45,13 +45,13 @@ namespace PeldaTec
             if (ClipboardItems.Count > 0 && ClipboardItems.First.Value.HasSameContent(captured))
             {
                 captured.Dispose();
-                CurrentHistoryId = 0;
+                CurrentHistoryIndex = 0;
                 CurrentClipboardItem = ClipboardItems.First.Value;
                 return false;
             }
 
             // Makes room before adding, so the count never goes above the limit.
-            if (ClipboardItems.Count >= MaximimumHistoryId)
+            if (ClipboardItems.Count >= MaximumHistoryCount)
             {
                 RemoveOldest();
             }
@@ -59,7 +59,7 @@ namespace PeldaTec
             captured.PreparePreviewStorage();
 
             ClipboardItems.AddFirst(captured);
-            CurrentHistoryId = 0;
+            CurrentHistoryIndex = 0;
             CurrentClipboardItem = captured;
             // Written to disk only after the list is updated, so the saved order includes the new
             // item.
@@ -89,7 +89,7 @@ namespace PeldaTec
                 maximumHistoryCount = 1000;
             }
 
-            MaximimumHistoryId = maximumHistoryCount;
+            MaximumHistoryCount = maximumHistoryCount;
         }
 
         public bool RemoveItemsOlderThanDays(int days)
@@ -131,12 +131,12 @@ namespace PeldaTec
         public bool TrimToMaximumHistory()
         {
             // Returns false when nothing was removed, so callers can skip refreshing.
-            if (ClipboardItems.Count <= MaximimumHistoryId)
+            if (ClipboardItems.Count <= MaximumHistoryCount)
             {
                 return false;
             }
 
-            while (ClipboardItems.Count > MaximimumHistoryId)
+            while (ClipboardItems.Count > MaximumHistoryCount)
             {
                 RemoveOldest();
             }
@@ -154,7 +154,7 @@ namespace PeldaTec
             }
 
             ClipboardItems.Clear();
-            CurrentHistoryId = 0;
+            CurrentHistoryIndex = 0;
             CurrentClipboardItem = new ClipboardItem();
         }
 
@@ -175,12 +175,12 @@ namespace PeldaTec
 
             if (ClipboardItems.Count == 0)
             {
-                CurrentHistoryId = 0;
+                CurrentHistoryIndex = 0;
                 CurrentClipboardItem = new ClipboardItem();
             }
             else
             {
-                CurrentHistoryId = 0;
+                CurrentHistoryIndex = 0;
                 CurrentClipboardItem = ClipboardItems.First.Value;
             }
         }
@@ -227,7 +227,7 @@ namespace PeldaTec
                 return;
             }
 
-            CurrentHistoryId = 0;
+            CurrentHistoryIndex = 0;
             CurrentClipboardItem = ClipboardItems.ElementAt(0);
         }
 
@@ -240,8 +240,8 @@ namespace PeldaTec
 
             // Wraps around: with 3 items, moving forward from index 2 goes to 0, and moving back
             // from 0 goes to 2.
-            CurrentHistoryId = (CurrentHistoryId + 1) % ClipboardItems.Count;
-            CurrentClipboardItem = ClipboardItems.ElementAt(CurrentHistoryId);
+            CurrentHistoryIndex = (CurrentHistoryIndex + 1) % ClipboardItems.Count;
+            CurrentClipboardItem = ClipboardItems.ElementAt(CurrentHistoryIndex);
         }
 
         public void CyclePrevious()
@@ -251,18 +251,18 @@ namespace PeldaTec
                 return;
             }
 
-            CurrentHistoryId = (CurrentHistoryId - 1 + ClipboardItems.Count) % ClipboardItems.Count;
-            CurrentClipboardItem = ClipboardItems.ElementAt(CurrentHistoryId);
+            CurrentHistoryIndex = (CurrentHistoryIndex - 1 + ClipboardItems.Count) % ClipboardItems.Count;
+            CurrentClipboardItem = ClipboardItems.ElementAt(CurrentHistoryIndex);
         }
 
-        public void SetCurrentClipboardItemById(int index)
+        public void SetCurrentClipboardItemByIndex(int index)
         {
             if (index < 0 || index >= ClipboardItems.Count)
             {
                 return;
             }
 
-            CurrentHistoryId = index;
+            CurrentHistoryIndex = index;
             CurrentClipboardItem = ClipboardItems.ElementAt(index);
         }
 
@@ -278,7 +278,7 @@ namespace PeldaTec
             ClipboardItems.Remove(node);
             ClipboardItems.AddFirst(item);
 
-            CurrentHistoryId = 0;
+            CurrentHistoryIndex = 0;
             CurrentClipboardItem = item;
             Persist();
             return true;
@@ -303,12 +303,12 @@ namespace PeldaTec
 
             if (ClipboardItems.Count == 0)
             {
-                CurrentHistoryId = 0;
+                CurrentHistoryIndex = 0;
                 CurrentClipboardItem = new ClipboardItem();
             }
             else if (wasCurrent)
             {
-                CurrentHistoryId = 0;
+                CurrentHistoryIndex = 0;
                 CurrentClipboardItem = ClipboardItems.First.Value;
             }
             else
@@ -320,7 +320,7 @@ namespace PeldaTec
                 {
                     if (entry.Id == CurrentClipboardItem.Id)
                     {
-                        CurrentHistoryId = index;
+                        CurrentHistoryIndex = index;
                         break;
                     }
 
@@ -405,7 +405,7 @@ namespace PeldaTec
         {
             if (ClipboardItems.Count == 0)
             {
-                CurrentHistoryId = 0;
+                CurrentHistoryIndex = 0;
                 CurrentClipboardItem = new ClipboardItem();
                 return;
             }
@@ -415,7 +415,7 @@ namespace PeldaTec
             {
                 if (ReferenceEquals(item, CurrentClipboardItem) || item.Id == CurrentClipboardItem.Id)
                 {
-                    CurrentHistoryId = index;
+                    CurrentHistoryIndex = index;
                     CurrentClipboardItem = item;
                     return;
                 }
@@ -423,7 +423,7 @@ namespace PeldaTec
                 index++;
             }
 
-            CurrentHistoryId = 0;
+            CurrentHistoryIndex = 0;
             CurrentClipboardItem = ClipboardItems.First.Value;
         }
 

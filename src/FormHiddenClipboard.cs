@@ -1217,7 +1217,7 @@ public class FormHiddenClipboard : Form
             // The scrollbar width is subtracted so that rows never force horizontal scrolling.
             row.Width = Math.Max(0, panelList.ClientSize.Width - SystemInformation.VerticalScrollBarWidth);
             row.Visible = true;
-            row.Bind(items[index], index == History.CurrentHistoryId);
+            row.Bind(items[index], index == History.CurrentHistoryIndex);
             row.Top = top;
             top += row.Height;
         }
@@ -1230,9 +1230,9 @@ public class FormHiddenClipboard : Form
         ClientSize = new Size(ClientSize.Width, Math.Min(480, Math.Max(180, top + chrome)));
 
         // Row indexes match item indexes, so the current item's row is the one scrolled into view.
-        if (History.CurrentHistoryId >= 0 && History.CurrentHistoryId < items.Count)
+        if (History.CurrentHistoryIndex >= 0 && History.CurrentHistoryIndex < items.Count)
         {
-            panelList.ScrollControlIntoView(_historyRows[History.CurrentHistoryId]);
+            panelList.ScrollControlIntoView(_historyRows[History.CurrentHistoryIndex]);
         }
     }
 
@@ -1267,7 +1267,7 @@ public class FormHiddenClipboard : Form
             return;
         }
 
-        History.SetCurrentClipboardItemById(listIndex);
+        History.SetCurrentClipboardItemByIndex(listIndex);
         RefreshHistoryList();
     }
 

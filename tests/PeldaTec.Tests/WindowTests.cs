@@ -23,7 +23,7 @@ public class WindowTests
         Assert.Equal(new[] { "three", "two", "one" }, rows.Select(row => row.Item!.DataText));
 
         Click(rows[2], MouseButtons.Left);
-        Assert.Equal(2, form.History.CurrentHistoryId);
+        Assert.Equal(2, form.History.CurrentHistoryIndex);
         Assert.Equal("one", form.History.CurrentClipboardItem.DataText);
     }
 
