@@ -1541,7 +1541,7 @@ public class FormHiddenClipboard : Form
         ShowFormElement(nearMouse: true);
     }
 
-    private void UpdateClipboard()
+    private void RecordClipboardChange()
     {
         // A failed read with an empty current item is retried up to 4 times, one timer interval
         // apart. With 250 ms that is about one extra second for the clipboard owner to release or
@@ -1672,7 +1672,7 @@ public class FormHiddenClipboard : Form
     private void timerClipboardEvents_Tick(object? sender, EventArgs e)
     {
         timerClipboardEvents.Stop();
-        UpdateClipboard();
+        RecordClipboardChange();
     }
 
     private void timerHideForm_Tick(object? sender, EventArgs e)
