@@ -17,7 +17,7 @@ namespace PeldaTec
     /// </summary>
     public static class ClipboardHistoryStore
     {
-        private const int PreviewMaxEdge = 48;
+        public const int PreviewMaxEdge = 48;
         /// <summary>
         /// Set to 1 by DeleteHistoryFiles and never reset here, so once history is wiped, later
         /// SaveItem, SaveOrder and SaveEmpty calls in this process write nothing and deleted files
@@ -484,10 +484,9 @@ namespace PeldaTec
 
             if (stored.Formats != null)
             {
-                const uint CF_DIB = 8;
-                // 8 is CF_DIB. When it is stored, format 17 is skipped on restore so the image is
-                // not restored twice.
-                bool hasMaterializedDib = stored.Formats.Any(format => format.FormatId == CF_DIB);
+                // When CF_DIB is stored, CF_DIBV5 is skipped on restore so the image is not
+                // restored twice.
+                bool hasMaterializedDib = stored.Formats.Any(format => format.FormatId == ClipboardNative.CF_DIB);
                 foreach (StoredFormatPayload format in stored.Formats)
                 {
                     if (string.IsNullOrEmpty(format.DataBase64))
@@ -497,7 +496,7 @@ namespace PeldaTec
                         continue;
                     }
 
-                    if (hasMaterializedDib && format.FormatId == 17)
+                    if (hasMaterializedDib && format.FormatId == ClipboardNative.CF_DIBV5)
                     {
                         continue;
                     }
@@ -559,7 +558,7 @@ namespace PeldaTec
                 HashSet<Guid> referenced = new HashSet<Guid>();
                 // Scans tabs 0 to 9, migrating each, so previews named only by older files are
                 // still counted as in use.
-                for (int ch = 0; ch <= 9; ch++)
+                for (int ch = ClipboardChannels.MinimumIndex; ch <= ClipboardChannels.MaximumIndex; ch++)
                 {
                     MigrateLegacyChannelIfNeeded(ch);
                     string indexPath = GetChannelIndexPath(ch);

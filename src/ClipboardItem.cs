@@ -326,7 +326,7 @@ public class ClipboardItem : IDisposable
         {
             // The full image is swapped for a 48-pixel thumbnail to keep stored entries small; the
             // original pixels stay available in the DIB payload.
-            ReplacePreviewImage(ClipboardHistoryStore.CreateDisplayThumbnail(DataImage, 48));
+            ReplacePreviewImage(ClipboardHistoryStore.CreateDisplayThumbnail(DataImage, ClipboardHistoryStore.PreviewMaxEdge));
             DataImage.Dispose();
             DataImage = null;
         }
@@ -361,7 +361,7 @@ public class ClipboardItem : IDisposable
 
         try
         {
-            ReplacePreviewImage(ClipboardHistoryStore.CreateDisplayThumbnail(image, 48));
+            ReplacePreviewImage(ClipboardHistoryStore.CreateDisplayThumbnail(image, ClipboardHistoryStore.PreviewMaxEdge));
         }
         catch
         {

@@ -882,7 +882,7 @@ public class FormHiddenClipboard : Form
                 return true;
             default:
                 // Ids 10 to 19 map to channels 0 to 9. For example, id 13 switches to channel 3.
-                if (hotkeyId >= ChannelNumberHotkeyIdBase && hotkeyId <= ChannelNumberHotkeyIdBase + 9)
+                if (hotkeyId >= ChannelNumberHotkeyIdBase && hotkeyId <= ChannelNumberHotkeyIdBase + ClipboardChannels.MaximumIndex)
                 {
                     SwitchToChannel(hotkeyId - ChannelNumberHotkeyIdBase);
                     return true;
