@@ -479,13 +479,7 @@ public class ClipboardItem : IDisposable
             return new Bitmap(DataImage);
         }
 
-        var extracted = ExtractImage();
-        if (extracted != null)
-        {
-            return extracted;
-        }
-
-        return null;
+        return ExtractImage();
     }
 
     private string BuildFileDropTitle()
@@ -975,11 +969,7 @@ public class ClipboardItem : IDisposable
         var dibPayload = Formats.FirstOrDefault(f => f.FormatId == ClipboardNative.CF_DIB || f.FormatId == ClipboardNative.CF_DIBV5);
         if (dibPayload != null)
         {
-            var bitmap = DibToBitmap(dibPayload.Data);
-            if (bitmap != null)
-            {
-                return bitmap;
-            }
+            return DibToBitmap(dibPayload.Data);
         }
 
         return null;
