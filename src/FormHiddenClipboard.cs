@@ -273,7 +273,8 @@ public class FormHiddenClipboard : Form
     private void RefreshChannelTabs()
     {
         this.flowChannelTabs.SuspendLayout();
-        // The old tabs are disposed, with the bold font that the active tab was given.
+        // The old tabs are disposed, which also removes them from the strip, with the bold font
+        // that the active tab was given.
         foreach (Control oldTab in this.flowChannelTabs.Controls.Cast<Control>().ToList())
         {
             Font oldFont = oldTab.Font;
@@ -283,8 +284,6 @@ public class FormHiddenClipboard : Form
                 oldFont.Dispose();
             }
         }
-
-        this.flowChannelTabs.Controls.Clear();
 
         foreach (int index in _channels.Indexes)
         {
